@@ -236,12 +236,18 @@ namespace WebImage {
         [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SendMessage", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
         private static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, string l);
         private static void SetCue(TextBox t, string cue) {
+#if !MONO
             t.HandleCreated += (s, e) => SendMessage(t.Handle, 0x1501, (IntPtr)1, cue);
+#endif
         }
 
         // ---------------- layout ----------------
         protected override void OnResize(EventArgs e) { base.OnResize(e); Relayout(); }
+#if !MONO
         protected override void OnDpiChanged(DpiChangedEventArgs e) { base.OnDpiChanged(e); Relayout(); }
+#else
+        private int DeviceDpi => 96;
+#endif
 
         private void Relayout() {
             if (banner == null || ClientSize.Width < 50) return;
@@ -681,7 +687,7 @@ namespace WebImage {
 
                 bool noOpen = Environment.GetEnvironmentVariable("IZ_NO_OPEN") == "1";
                 if (res.Saved.Count > 0 && !noOpen)
-                    if (pick == DoneForm.Choice.OpenFolder || (pick == DoneForm.Choice.None && cfg.OpenAfter))
+                    if (pick == DoneForm.Choice.OpenFolder || (pick == DoneForm.Choice.Close && cfg.OpenAfter))
                         Ui.OpenFolder(dir);
                 if (pick != DoneForm.Choice.Retry) return;
 
