@@ -39,6 +39,7 @@ namespace Microsoft.Web.WebView2.Core
         // Starts chromium and returns the page target's websocket address.
         public async Task<string> StartAsync(string userDataFolder, int width, int height)
         {
+            if (!File.Exists(ExecutablePath)) throw new WebView2RuntimeNotFoundException("Chromium was not found at " + ExecutablePath + ".");
             if (string.IsNullOrEmpty(userDataFolder))
                 userDataFolder = tempFolder = Path.Combine(Path.GetTempPath(), "webview2-stub-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(userDataFolder);
