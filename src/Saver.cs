@@ -59,8 +59,9 @@ namespace WebImage
                         string fmt = OutFmt(it, cfg);
                         if (fmt != it.Fmt)
                         {
-                            data = ToJpg(data);
-                            if (data == null) { data = File.ReadAllBytes(it.Cache); fmt = it.Fmt; r.NotConverted++; }
+                            byte[] jpg = ToJpg(data);
+                            if (jpg != null) data = jpg;
+                            else { fmt = it.Fmt; r.NotConverted++; }
                         }
                         string name = BaseName(it, i + 1, sel.Count, cfg, baseTitle), ext = Img.Ext(fmt);
                         string path = Path.Combine(dir, name + ext);
