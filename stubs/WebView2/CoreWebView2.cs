@@ -18,7 +18,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class WebView2RuntimeNotFoundException : Exception
     {
-        public WebView2RuntimeNotFoundException() : this("Couldn't find a compatible browser (Chromium) installation.") { }
         public WebView2RuntimeNotFoundException(string message) : base(message) { }
         public WebView2RuntimeNotFoundException(string message, Exception inner) : base(message, inner) { }
     }
@@ -102,12 +101,9 @@ namespace Microsoft.Web.WebView2.Core
 
         internal CoreWebView2CookieManager(DevToolsConnection connection) { this.connection = connection; }
 
-        // A null or empty uri gives every cookie of the profile.
         public async Task<List<CoreWebView2Cookie>> GetCookiesAsync(string uri)
         {
-            var result = string.IsNullOrEmpty(uri)
-                ? await connection.SendAsync("Storage.getCookies").ConfigureAwait(false)
-                : await connection.SendAsync("Network.getCookies", new { urls = new[] { uri } }).ConfigureAwait(false);
+            var result = await connection.SendAsync("Network.getCookies", new { urls = new[] { uri } }).ConfigureAwait(false);
             var list = new List<CoreWebView2Cookie>();
             foreach (var c in result["cookies"] ?? new JArray())
                 list.Add(new CoreWebView2Cookie((string)c["name"], (string)c["value"]));
@@ -122,24 +118,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Settings
     {
-        readonly DevToolsConnection connection;
-        string userAgent;
+        internal CoreWebView2Settings(string userAgent) { UserAgent = userAgent; }
 
-        internal CoreWebView2Settings(DevToolsConnection connection, string userAgent)
-        {
-            this.connection = connection; this.userAgent = userAgent;
-        }
-
-        public string UserAgent
-        {
-            get => userAgent;
-            set
-            {
-                userAgent = value ?? "";
-                connection.SendAsync("Network.setUserAgentOverride", new { userAgent })
-                    .ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
-            }
-        }
+        // The browser's own user agent; the program only reads it.
+        public string UserAgent { get; }
     }
 
     public class CoreWebView2
@@ -176,7 +158,7 @@ namespace Microsoft.Web.WebView2.Core
             await connection.SendAsync("Network.enable").ConfigureAwait(false);
             await connection.SendAsync("Runtime.enable").ConfigureAwait(false);
             var version = await connection.SendAsync("Browser.getVersion").ConfigureAwait(false);
-            core.Settings = new CoreWebView2Settings(connection, (string)version["userAgent"]);
+            core.Settings = new CoreWebView2Settings((string)version["userAgent"]);
             core.Source = "about:blank";
             core.DocumentTitle = "";
             return core;
