@@ -573,10 +573,12 @@ namespace WebImage {
             var dl = new Downloader(cacheDir, pageUrl, userAgent, cookies);
             dl.ThumbW = (int)(352 * Ui.Scale);
             dl.ThumbH = (int)(236 * Ui.Scale);
-            await dl.RunAsync(need, n => BeginInvoke((Action)(() => {
-                if (first) SetStep(3, string.Format("그림 받는 중 · {0} / {1}", n, total), 72 + n * 28 / Math.Max(1, total));
-                else status.Text = string.Format("그림 더 받는 중 · {0} / {1}", n, total);
-            })), dlCts.Token);
+            try {
+                await dl.RunAsync(need, n => BeginInvoke((Action)(() => {
+                    if (first) SetStep(3, string.Format("그림 받는 중 · {0} / {1}", n, total), 72 + n * 28 / Math.Max(1, total));
+                    else status.Text = string.Format("그림 더 받는 중 · {0} / {1}", n, total);
+                })), dlCts.Token);
+            } catch (Exception ex) { foreach (var it in need) if (!it.Downloaded && it.Error == null) it.Error = ex.Message; throw; }
             foreach (var it in need) if (!it.Downloaded && it.Error == null) it.Error = "멈춤";
             dlCts = null;
         }
@@ -698,7 +700,8 @@ namespace WebImage {
                 status.Text = "실패한 그림 다시 받는 중";
                 var dl = new Downloader(cacheDir, pageUrl, userAgent, cookies);
                 dlCts = new CancellationTokenSource();
-                await dl.RunAsync(again, null, dlCts.Token);
+                try { await dl.RunAsync(again, null, dlCts.Token); }
+                catch (Exception ex) { SetBusy(false, false); dlCts = null; Msg("저장하지 못했습니다. " + ex.Message); return; }
                 dlCts = null;
                 SetBusy(false, false);
                 sel = again;

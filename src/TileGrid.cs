@@ -133,7 +133,7 @@ namespace WebImage
         {
             base.OnMouseDoubleClick(e);
             int h = HitTest(e.Location);
-            if (h < 0) return;
+            if (h < 0 || e.Button != MouseButtons.Left) return;
             Items[h].Checked = !Items[h].Checked;   // 처음 click에서 이미 뒤집었으므로 원위치
             Invalidate(TileRect(h));
             if (CheckChanged != null) CheckChanged();
@@ -257,8 +257,9 @@ namespace WebImage
                 int rw = Math.Min(sz.Width, w - (int)(40 * k));
                 Rectangle rr = new Rectangle((w - rw) / 2, y, rw, sz.Height + 2);
                 recentRects.Add(rr);
-                TextRenderer.DrawText(g, Recent[i], i == hotRecent ? new Font(Ui.Font, FontStyle.Underline) : Ui.Font,
-                    rr, AppInfo.Navy, TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis);
+                using (Font hot = i == hotRecent ? new Font(Ui.Font, FontStyle.Underline) : null)
+                    TextRenderer.DrawText(g, Recent[i], hot ?? Ui.Font,
+                        rr, AppInfo.Navy, TextFormatFlags.HorizontalCenter | TextFormatFlags.EndEllipsis);
                 y += sz.Height + (int)(6 * k);
             }
         }

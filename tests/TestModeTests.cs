@@ -10,9 +10,11 @@ namespace WebImage.Tests
     /// <summary>The built program in test mode: load a served page, download its pictures and save them.</summary>
     public class TestModeTests
     {
-        static (int, string[]) Run(string url, params string[] more)
+        static (int, string[]) Run(string url, params string[] more) => RunIn(Served.TempDir(), url, more);
+
+        static (int, string[]) RunIn(string dir, string url, params string[] more)
         {
-            string dir = Served.TempDir(), log = Path.Combine(dir, "log.txt");
+            string log = Path.Combine(dir, "log.txt");
             var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "WebImage.exe")}\" --test {url} --log \"{log}\" " + string.Join(" ", more))
             { UseShellExecute = false };
             psi.EnvironmentVariables["IZ_DATA_DIR"] = Path.Combine(dir, "data");
@@ -66,6 +68,27 @@ namespace WebImage.Tests
                 var (rc, log) = Run(s.Root + "missing.html");
                 Assert.NotEqual(0, rc);
                 Assert.Contains(log, l => l.StartsWith("LOADERR\t") && l.Contains("404"));
+            }
+        }
+
+        [Fact]
+        public void ACacheFolderThatCannotBeMadeFailsThePicturesItWasToHold()
+        {
+            using (var s = new Served())
+            {
+                s.Add("/a.png", "image/png", Served.Picture(300, 200, Color.Red, ImageFormat.Png));
+                s.Add("/", "<html><body><img src='a.png'></body></html>");
+                string dir = Served.TempDir();
+                Directory.CreateDirectory(Path.Combine(dir, "data"));
+                File.WriteAllText(Path.Combine(dir, "data", "cache"), "a file where the cache folder goes");
+
+                var (rc, log) = RunIn(dir, s.Root);
+
+                Assert.NotEqual(0, rc);
+                Assert.Contains(log, l => l.StartsWith("LOADERR\t"));
+                var item = log.Single(l => l.StartsWith("ITEM\t")).Split('\t');
+                Assert.Equal(s.Root + "a.png", item[8]);
+                Assert.NotEqual("", item[9]);
             }
         }
     }
