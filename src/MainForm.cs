@@ -78,7 +78,7 @@ namespace WebImage {
         private void Build() {
             // banner
             banner = new Panel { BackColor = AppInfo.Peach };
-            lblBanner = new Label { Text = "⚠ 다운로드한 이미지의 저작권 확인과 사용에 따른 모든 책임은 사용자에게 있습니다. 개인 보관용으로만 쓰세요.", AutoSize = false, ForeColor = AppInfo.PeachText, BackColor = AppInfo.Peach, TextAlign = ContentAlignment.MiddleLeft, Font = Ui.Font };
+            lblBanner = new Label { Text = "⚠ " + AppInfo.Banner, AutoSize = false, ForeColor = AppInfo.PeachText, BackColor = AppInfo.Peach, TextAlign = ContentAlignment.MiddleLeft, Font = Ui.Font };
             lnkBanner = new LinkLabel { Text = "자세히", AutoSize = true, LinkColor = AppInfo.PeachText, ActiveLinkColor = AppInfo.Accent, BackColor = AppInfo.Peach };
             lnkBanner.LinkClicked += (s, e) => ShowTerms();
             banner.Controls.Add(lblBanner); banner.Controls.Add(lnkBanner);
@@ -330,7 +330,7 @@ namespace WebImage {
                 lblPage.Text = "이 PC에 Microsoft Edge WebView2 런타임이 없어 페이지를 열 수 없습니다. 설치한 뒤 다시 켜 주세요.";
                 btnLoad.Enabled = false;
                 if (plan == null && MessageBox.Show(this, "페이지를 열려면 Microsoft Edge WebView2 런타임이 필요합니다.\n설치 페이지를 열까요?", "ValdaTro Image Downloader", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                    Ui.OpenUrl("https://developer.microsoft.com/microsoft-edge/webview2/");
+                    Ui.OpenUrl(AppInfo.WebView2Url);
                 if (plan != null) { plan.Log?.AppendLine("ERROR\twebview2 none"); plan.Bad++; Close(); }
                 return;
             }
@@ -440,15 +440,15 @@ namespace WebImage {
         /// <summary>Test mode only: apply the options given by the test run.</summary>
         public void ApplyTestOptions(Dictionary<string, string> o) {
             setting = true;
-            if (o.TryGetValue("minw", out string s1)) nudW.Value = int.Parse(s1);
-            if (o.TryGetValue("minh", out string s2)) nudH.Value = int.Parse(s2);
-            if (o.TryGetValue("svg", out string s3)) chkSvg.Checked = s3 == "1";
-            if (o.TryGetValue("dedupe", out string s4)) chkDedupe.Checked = s4 == "1";
-            if (o.TryGetValue("webp2jpg", out string s5)) chkWebp2.Checked = s5 == "1";
-            if (o.TryGetValue("src", out string s6)) chkSource.Checked = s6 == "1";
-            if (o.TryGetValue("name", out string s7)) {
-                rbOrig.Checked = s7 == "orig"; rbCustom.Checked = s7.StartsWith("custom"); rbTitle.Checked = s7 == "title";
-                if (s7.StartsWith("custom:")) txtCustom.Text = s7.Substring(7);
+            if (o.TryGetValue("minw", out string minW)) nudW.Value = int.Parse(minW);
+            if (o.TryGetValue("minh", out string minH)) nudH.Value = int.Parse(minH);
+            if (o.TryGetValue("svg", out string svg)) chkSvg.Checked = svg == "1";
+            if (o.TryGetValue("dedupe", out string dedupe)) chkDedupe.Checked = dedupe == "1";
+            if (o.TryGetValue("webp2jpg", out string toJpg)) chkWebp2.Checked = toJpg == "1";
+            if (o.TryGetValue("src", out string source)) chkSource.Checked = source == "1";
+            if (o.TryGetValue("name", out string rule)) {
+                rbOrig.Checked = rule == "orig"; rbCustom.Checked = rule.StartsWith("custom"); rbTitle.Checked = rule == "title";
+                if (rule.StartsWith("custom:")) txtCustom.Text = rule.Substring(7);
             }
             setting = false;
             ReadCfg();
@@ -499,7 +499,7 @@ namespace WebImage {
                 else if (i + 1 == step) { l.Text = "●  " + text; l.ForeColor = AppInfo.Navy; l.Font = Ui.MidBold; }
                 else { l.Text = "○  " + names[i]; l.ForeColor = AppInfo.Gray; l.Font = Ui.Mid; }
             }
-            prog.Value = Math.Max(0, Math.Min(100, pct >= 0 ? pct : (step == 1 ? 8 : step == 2 ? 15 + Math.Min(50, (finder?.Screens ?? 0) * 50 / 30) : 70)));
+            prog.Value = Math.Max(0, Math.Min(100, pct >= 0 ? pct : (step == 1 ? 8 : step == 2 ? 15 + Math.Min(50, (finder?.Screens ?? 0) * 50 / Finder.MaxScreens) : 70)));
         }
 
         private async Task LoadAsync(string url) {

@@ -210,7 +210,7 @@ namespace WebImage
             int cb = (int)(17 * k);
             Rectangle box = new Rectangle(thumb.X + (int)(6 * k), thumb.Y + (int)(6 * k), cb, cb);
             using (SolidBrush boxFill = new SolidBrush(it.Checked ? AppInfo.Navy : Color.White)) g.FillRectangle(boxFill, box);
-            using (Pen boxPen = new Pen(it.Checked ? Color.White : Color.FromArgb(120, 120, 120), Math.Max(1f, k))) g.DrawRectangle(boxPen, box);
+            using (Pen boxPen = new Pen(it.Checked ? Color.White : AppInfo.Dim, Math.Max(1f, k))) g.DrawRectangle(boxPen, box);
             if (it.Checked)
             {
                 // Anti-aliasing is on only for the tick and reset afterwards.

@@ -23,7 +23,7 @@ namespace WebImage
         {
             SuspendLayout();
             Ui.AutoScale(this);
-            Text = "Contoso Web Image Downloader - " + title;
+            Text = AppInfo.Name + " - " + title;
             Icon = AppInfo.AppIcon; Font = Ui.Font;
             BackColor = Color.White;
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -91,7 +91,7 @@ namespace WebImage
         }
     }
 
-    /// <summary>처음 사용 안내(시킨 그대로) — 아래를 읽어 주세요 + 저작권/동의 안내 4개 + (전체 보기에서는) 동의 체크 + 시작/닫기.</summary>
+    /// <summary>처음 사용 안내 — 아래를 읽어 주세요 + 저작권/동의 안내 4개 + (전체 보기에서는) 동의 체크 + 시작/닫기.</summary>
     class AgreeForm : DialogBase
     {
         public CheckBox Agree;
@@ -100,12 +100,11 @@ namespace WebImage
         {
             SuspendLayout();
             AddText("사용하기 전에 꼭 읽어 주세요", Ui.MidBold, null, 10);
-            AddText("1. 받은 이미지의 저작권은 원래 만든 사람에게 있습니다.", null, null, 6);
-            AddText("2. 개인 보관용으로만 쓰고, 다른 곳에 올리거나 고쳐 쓰거나 판매하려면 저작권자의 허락을 받으세요.", null, null, 6);
-            AddText("3. 사이트 이용약관을 확인하고 쓰세요.", null, null, 6);
+            AddText("1. " + AppInfo.TermsCopyright, null, null, 6);
+            AddText("2. " + AppInfo.TermsPersonal, null, null, 6);
+            AddText("3. " + AppInfo.TermsSite, null, null, 6);
             Body.Controls.Add(Ui.NoteBox(
-                "4. 이 프로그램으로 받은 이미지를 쓰는 데 따른 모든 책임은 사용자에게 있습니다.",
-                "Contoso는 사용자가 받은 이미지의 사용에 대해 책임지지 않습니다.", 470));
+                "4. " + AppInfo.TermsResponsibility, AppInfo.TermsNoLiability, 470));
             // In agreement mode only 시작 returns OK, and it stays disabled while the box is
             // unchecked.
             if (needAgree)
@@ -139,7 +138,7 @@ namespace WebImage
         }
     }
 
-    /// <summary>저장 전에 한 번 확인(시킨 그대로) — "사진 N개 (약 용량) 저장할까요?" + 저장 위치 + 파일 이름 + 취소/확인하고 저장.</summary>
+    /// <summary>저장 전에 한 번 확인 — "사진 N개 (약 용량) 저장할까요?" + 저장 위치 + 파일 이름 + 취소/확인하고 저장.</summary>
     class ConfirmForm : DialogBase
     {
         public ConfirmForm(int count, long bytes, string dir, string firstName, string lastName) :
@@ -151,7 +150,7 @@ namespace WebImage
             // A range is shown only for more than one file; a count of 3 gives "first ~ last".
             AddText("파일 이름: " + firstName + (count > 1 ? " ~ " + lastName : ""), Ui.Font, AppInfo.Dim, 2);
             Body.Controls.Add(Ui.NoteBox("다운로드와 사용에 따른 모든 책임은 사용자에게 있습니다.",
-                "^받은 이미지의 저작권은 원래 만든 사람에게 있습니다.", 470));
+                "^" + AppInfo.TermsCopyright, 470));
             var cancel = AddButton("취소", 92, false, () => { DialogResult = DialogResult.Cancel; Close(); });
             AddButton("확인하고 저장", 150, true, () => { DialogResult = DialogResult.OK; Close(); });
             CancelButton = cancel;
@@ -160,7 +159,7 @@ namespace WebImage
         }
     }
 
-    /// <summary>저장이 끝나고 나오는 창(시킨 그대로) — "N개 저장 · 실패 M개", 경로, "용량 · 시간", 실패 목록, 닫기/폴더 열기/실패 다시 받기.</summary>
+    /// <summary>저장이 끝나고 나오는 창 — "N개 저장 · 실패 M개", 경로, "용량 · 시간", 실패 목록, 닫기/폴더 열기/실패 다시 받기.</summary>
     class DoneForm : DialogBase
     {
         public enum Choice { Close, OpenFolder, Retry }
@@ -217,7 +216,7 @@ namespace WebImage
         }
     }
 
-    /// <summary>큰 미리 보기(시킨 그대로) — 그림 크게 + 전 조건 표시 + 이전/다음 넘기기 + 저장할 그림 체크.</summary>
+    /// <summary>큰 미리 보기 — 그림 크게 + 전 조건 표시 + 이전/다음 넘기기 + 저장할 그림 체크.</summary>
     class PreviewForm : Form
     {
         readonly List<Item> list;
