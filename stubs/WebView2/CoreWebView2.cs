@@ -178,7 +178,7 @@ namespace Microsoft.Web.WebView2.Core
             Navigation previous;
             lock (gate) { previous = current; current = nav; }
             previous?.Done.TrySetResult(false);
-            var run = NavigateAsync(nav, uri, SynchronizationContext.Current ?? createdOn);
+            _ = NavigateAsync(nav, uri, SynchronizationContext.Current ?? createdOn);
         }
 
         async Task NavigateAsync(Navigation nav, string uri, SynchronizationContext context)

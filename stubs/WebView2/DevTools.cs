@@ -138,7 +138,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             var c = new DevToolsConnection();
             await c.socket.ConnectAsync(new Uri(url), CancellationToken.None).ConfigureAwait(false);
-            var loop = Task.Run(c.ReceiveLoop);
+            _ = Task.Run(c.ReceiveLoop);
             return c;
         }
 
