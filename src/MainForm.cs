@@ -573,13 +573,14 @@ namespace WebImage {
             var dl = new Downloader(cacheDir, pageUrl, userAgent, cookies);
             dl.ThumbW = (int)(352 * Ui.Scale);
             dl.ThumbH = (int)(236 * Ui.Scale);
+            string why = "멈춤";
             try {
                 await dl.RunAsync(need, n => BeginInvoke((Action)(() => {
                     if (first) SetStep(3, string.Format("그림 받는 중 · {0} / {1}", n, total), 72 + n * 28 / Math.Max(1, total));
                     else status.Text = string.Format("그림 더 받는 중 · {0} / {1}", n, total);
                 })), dlCts.Token);
-            } catch (Exception ex) { foreach (var it in need) if (!it.Downloaded && it.Error == null) it.Error = ex.Message; throw; }
-            foreach (var it in need) if (!it.Downloaded && it.Error == null) it.Error = "멈춤";
+            } catch (Exception ex) { why = ex.Message; throw;
+            } finally { foreach (var it in need) if (!it.Downloaded && it.Error == null) it.Error = why; }
             dlCts = null;
         }
 
